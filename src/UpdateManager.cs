@@ -231,7 +231,6 @@ namespace GhostSplitAlpha
             worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
             {
                 downloadForm.Close();
-                downloadForm.Dispose();
 
                 if (e.Error != null)
                 {
@@ -260,6 +259,7 @@ namespace GhostSplitAlpha
 
             downloadForm.Shown += delegate { worker.RunWorkerAsync(); };
             downloadForm.ShowDialog(owner);
+            downloadForm.Dispose();
         }
 
         private static UpdateInfo ParseManifest(string manifest)

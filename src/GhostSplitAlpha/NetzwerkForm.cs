@@ -33,7 +33,7 @@ namespace GhostSplitAlpha
                     ? "Experimental feature: server compatibility and stability may vary."
                     : "Experimentelle Funktion: Server-Kompatibilität und Stabilität können abweichen.",
                 Left = 18,
-                Top = 8,
+                Top = 132,
                 Width = 720,
                 Height = 22,
                 ForeColor = Color.DarkOrange
