@@ -100,7 +100,7 @@ namespace GhostSplitAlpha.Tests
                 main.Shown += delegate { timer.Start(); Click(main, entry); };
                 main.Show();
             });
-            finished.WaitOne();
+            if (!finished.WaitOne(TimeSpan.FromSeconds(90))) throw new TimeoutException("The main window hangs. Messages: " + string.Join(" | ", messages));
             if (failure != null) throw new Exception(failure.Message, failure);
             return messages;
         }
