@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -19,7 +20,7 @@ namespace GhostSplitAlpha
 
         public static void CheckForUpdates(IWin32Window owner, bool english, bool silent)
         {
-            if (!IsValidUrl("http://updates.example:8075/ghostsplit/update.txt"))
+            if (!IsValidUrl("https://updates.example:8075/ghostsplit/update.txt"))
             {
                 if (!silent)
                 {
@@ -42,7 +43,7 @@ namespace GhostSplitAlpha
                 {
                     client.Encoding = Encoding.UTF8;
                     client.Headers.Add("User-Agent", "GhostSplit/3.6 Beta 2");
-                    string manifest = client.DownloadString("http://updates.example:8075/ghostsplit/update.txt");
+                    string manifest = client.DownloadString("https://updates.example:8075/ghostsplit/update.txt");
                     e.Result = ParseManifest(manifest);
                 }
             };
@@ -184,6 +185,13 @@ namespace GhostSplitAlpha
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
+                if (String.IsNullOrWhiteSpace(update.Sha256))
+                {
+                    throw new InvalidDataException(english
+                        ? "The update file contains no SHA-256 checksum."
+                        : "Die Update-Datei enthält keine SHA-256-Prüfsumme.");
+                }
+
                 if (File.Exists(newExe)) File.Delete(newExe);
 
                 using (TimeoutWebClient client = new TimeoutWebClient(UpdateManager.TimeoutMilliseconds))
@@ -216,16 +224,18 @@ namespace GhostSplitAlpha
                 string script =
                     "@echo off\r\n" +
                     "setlocal\r\n" +
-                    "set \"OLD=" + EscapeBatchValue(currentExe) + "\"\r\n" +
-                    "set \"NEW=" + EscapeBatchValue(newExe) + "\"\r\n" +
+                    "set OLD=" + EscapeBatchValue(currentExe) + "\r\n" +
+                    "set NEW=" + EscapeBatchValue(newExe) + "\r\n" +
+                    "set TRIES=0\r\n" +
                     ":wait\r\n" +
                     "timeout /t 1 /nobreak >nul\r\n" +
+                    "set /a TRIES+=1\r\n" +
                     "copy /y \"%NEW%\" \"%OLD%\" >nul 2>&1\r\n" +
-                    "if errorlevel 1 goto wait\r\n" +
+                    "if errorlevel 1 if %TRIES% lss 30 goto wait\r\n" +
                     "start \"\" \"%OLD%\"\r\n" +
                     "del /q \"%NEW%\" >nul 2>&1\r\n" +
                     "del /q \"%~f0\" >nul 2>&1\r\n";
-                File.WriteAllText(updateScript, script, Encoding.Default);
+                File.WriteAllText(updateScript, script, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
             };
 
             worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)

@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -12,6 +15,7 @@ namespace GhostSplitAlpha.Tests
     // The About page's update check and trial request, against stubs/ghostsplit_server.py as GhostSplit's proxy.
     public class UpdateTests : IDisposable
     {
+        private static readonly string Certificate = TrustCertificate();
         private readonly string served = Path.Combine(Path.GetTempPath(), "GhostSplit.Tests.served." + Guid.NewGuid().ToString("N"));
         private readonly StubServer server;
 
@@ -19,7 +23,7 @@ namespace GhostSplitAlpha.Tests
         {
             Store.Isolate();
             Directory.CreateDirectory(Path.Combine(served, "ghostsplit"));
-            server = new StubServer("ghostsplit_server.py", served, "{port}");
+            server = new StubServer("ghostsplit_server.py", served, "{port}", Certificate);
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", server.Port);
         }
 
@@ -27,6 +31,23 @@ namespace GhostSplitAlpha.Tests
         {
             server.Dispose();
             Directory.Delete(served, true);
+        }
+
+        // The update server's certificate, made for updates.example and trusted the way a user trusts it: cert-sync --user,
+        // into a store of this run's own (Mono takes the user's store from XDG_CONFIG_HOME).
+        private static string TrustCertificate()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "GhostSplit.Tests.tls." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            using (Process process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=updates.example"
+                + " -addext subjectAltName=DNS:updates.example -keyout updates.pem -out updates.pem 2>/dev/null && cert-sync --user updates.pem >/dev/null\"")
+                { WorkingDirectory = folder, UseShellExecute = false }))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+            return Path.Combine(folder, "updates.pem");
         }
 
         // Without an entry, the main window's silent check at start is the one that answers.
@@ -52,7 +73,7 @@ namespace GhostSplitAlpha.Tests
             File.Delete(script);
 
             string[] messages = CheckForUpdates("VersionNumber=37\nVersion=3.7\nChannel=Stable\nNotes=Faster\\nSafer\nSha256=" + sha +
-                "\nDownloadUrl=http://updates.example:8075/ghostsplit/GhostSplit_new.exe\n", null);
+                "\nDownloadUrl=https://updates.example:8075/ghostsplit/GhostSplit_new.exe\n", null);
 
             Assert.Equal(2, messages.Length);
             Assert.Contains("Available: 3.7", messages[0]);
@@ -60,13 +81,16 @@ namespace GhostSplitAlpha.Tests
             Assert.Equal("The update has been downloaded. GhostSplit will now restart.", messages[1]);
             Assert.Equal(download, File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(script), "GhostSplit_new.exe")));
             Assert.Contains("GhostSplit_new.exe", File.ReadAllText(script));
+            // As the console reads it: in its OEM code page, without byte order mark, the paths unquoted as they are escaped.
+            Assert.StartsWith("@echo off\r\nsetlocal\r\nset OLD=", Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage).GetString(File.ReadAllBytes(script)));
         }
 
         [Theory]
         [InlineData("VersionNumber=36\nVersion=3.6", "About GhostSplit...", "GhostSplit is up to date.")]
         [InlineData("VersionNumber=37\nChannel=Nightly", "About GhostSplit...", "No update is available for this update channel.")]
         [InlineData("Version=3.7\nChannel=Beta", "About GhostSplit...", "VersionNumber fehlt oder ist ungültig.")]
-        [InlineData("VersionNumber=37\nSha256=00ff\nDownloadUrl=http://updates.example:8075/ghostsplit/update.txt", null, "The SHA-256 checksum does not match.")]
+        [InlineData("VersionNumber=37\nDownloadUrl=https://updates.example:8075/ghostsplit/update.txt", null, "The update file contains no SHA-256 checksum.")]
+        [InlineData("VersionNumber=37\nSha256=00ff\nDownloadUrl=https://updates.example:8075/ghostsplit/update.txt", null, "The SHA-256 checksum does not match.")]
         public void An_update_that_is_not_newer_or_not_for_this_channel_or_not_intact_is_refused(string manifest, string entry, string refusal)
         {
             Assert.EndsWith(refusal, CheckForUpdates(manifest, entry).Last());
