@@ -150,6 +150,17 @@ namespace GhostSplitAlpha
                 return;
             }
 
+            if (String.IsNullOrWhiteSpace(update.Sha256))
+            {
+                MessageBox.Show(english
+                        ? "The update file contains no SHA-256 checksum."
+                        : "Die Update-Datei enthält keine SHA-256-Prüfsumme.",
+                    "GhostSplit Update",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                return;
+            }
+
             Form downloadForm = new Form();
             downloadForm.Text = english ? "Downloading GhostSplit update" : "GhostSplit-Update herunterladen";
             downloadForm.ClientSize = new Size(470, 115);
@@ -184,13 +195,6 @@ namespace GhostSplitAlpha
             worker.DoWork += delegate(object sender, DoWorkEventArgs e)
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-
-                if (String.IsNullOrWhiteSpace(update.Sha256))
-                {
-                    throw new InvalidDataException(english
-                        ? "The update file contains no SHA-256 checksum."
-                        : "Die Update-Datei enthält keine SHA-256-Prüfsumme.");
-                }
 
                 if (File.Exists(newExe)) File.Delete(newExe);
 
