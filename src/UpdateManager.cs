@@ -39,7 +39,7 @@ namespace GhostSplitAlpha
             worker.DoWork += delegate(object sender, DoWorkEventArgs e)
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                using (TimeoutWebClient client = new TimeoutWebClient(UpdateManager.TimeoutMilliseconds))
+                using (TimeoutWebClient client = new TimeoutWebClient(TimeoutMilliseconds))
                 {
                     client.Encoding = Encoding.UTF8;
                     client.Headers.Add("User-Agent", "GhostSplit/3.6 Beta 2");
@@ -198,7 +198,7 @@ namespace GhostSplitAlpha
 
                 if (File.Exists(newExe)) File.Delete(newExe);
 
-                using (TimeoutWebClient client = new TimeoutWebClient(UpdateManager.TimeoutMilliseconds))
+                using (TimeoutWebClient client = new TimeoutWebClient(TimeoutMilliseconds))
                 {
                     client.Headers.Add("User-Agent", "GhostSplit/3.6 Beta 2");
                     client.DownloadFile(update.DownloadUrl, newExe);
