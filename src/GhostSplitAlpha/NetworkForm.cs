@@ -75,7 +75,7 @@ namespace GhostSplitAlpha
             folders = new TreeView { Dock = DockStyle.Fill, HideSelection = false };
             split.Panel1.Controls.Add(folders);
             files = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = true, HideSelection = false };
-            files.Columns.Add(english ? "Name" : "Name", 330);
+            files.Columns.Add("Name", 330);
             files.Columns.Add(english ? "Type" : "Typ", 90);
             split.Panel2.Controls.Add(files);
 
