@@ -212,17 +212,14 @@ namespace GhostSplitAlpha
                         : "Die heruntergeladene Datei ist leer.");
                 }
 
-                if (!String.IsNullOrWhiteSpace(update.Sha256))
+                string actualHash = ComputeSha256(newExe);
+                string expectedHash = NormalizeHash(update.Sha256);
+                if (!String.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase))
                 {
-                    string actualHash = ComputeSha256(newExe);
-                    string expectedHash = NormalizeHash(update.Sha256);
-                    if (!String.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase))
-                    {
-                        try { File.Delete(newExe); } catch { }
-                        throw new InvalidDataException(english
-                            ? "The SHA-256 checksum does not match."
-                            : "Die SHA-256-Prüfsumme stimmt nicht.");
-                    }
+                    try { File.Delete(newExe); } catch { }
+                    throw new InvalidDataException(english
+                        ? "The SHA-256 checksum does not match."
+                        : "Die SHA-256-Prüfsumme stimmt nicht.");
                 }
 
                 string script =
